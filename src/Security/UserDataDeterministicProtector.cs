@@ -1,0 +1,141 @@
+using Microsoft.AspNetCore.Identity;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
+using System;
+using System.Security.Cryptography;
+using System.Text;
+using Microsoft.EntityFrameworkCore;
+
+namespace DRALAVAN.Lib.Data.DbUtility.Security
+{
+    public class UserDataDeterministicProtector : ILookupProtector, IPersonalDataProtector
+    {
+        private readonly ILookupProtectorKeyRing _keyRing;
+        private readonly ProtectedUserDataSettings _cryptoOpts;
+        private readonly ILogger<UserDataDeterministicProtector> _logger;
+        private readonly byte[] _nonceSalt; // 用于确定性Nonce派生的盐字节
+
+        public UserDataDeterministicProtector(
+            ILookupProtectorKeyRing keyRing,
+            IOptions<ProtectedUserDataSettings> cryptoOpts,
+            ILogger<UserDataDeterministicProtector> logger)
+        {
+            _keyRing = keyRing;
+            _cryptoOpts = cryptoOpts?.Value ?? throw new ArgumentException("配置错误");
+
+            if (_cryptoOpts.GcmTagSizeInBytes != 16)
+            {
+                throw new ArgumentException("为兼容性考虑，GcmTagSizeInBytes 必须为16");
+            }
+
+            // 验证并加载Nonce的盐
+            if (string.IsNullOrEmpty(_cryptoOpts.DeterministicNonceSalt))
+            {
+                throw new InvalidOperationException("安全错误：确定性Nonce的盐 (DeterministicNonceSalt) 未在配置中设置。这是一个关键的安全参数，必须被设置为一个唯一的、保密的字符串。");
+            }
+            _logger = logger;
+            _nonceSalt = System.Text.Encoding.UTF8.GetBytes(_cryptoOpts.DeterministicNonceSalt);
+        }
+
+        // 从原始密钥和预定义的盐派生出确定性Nonce。
+        private byte[] GetNonceForKey(byte[] key)
+        {
+            using var hkdf = new Rfc2898DeriveBytes(
+                password: key,
+                salt: _nonceSalt,
+                iterations: 1, // 只需一次迭代，因为这不是身份验证场景
+                hashAlgorithm: HashAlgorithmName.SHA256);
+
+            // 派生Nonce字节，长度由配置决定
+            return hkdf.GetBytes(_cryptoOpts.GcmNonceSizeInBytes);
+        }
+
+        // CoreProtect 从密钥派生Nonce
+        private string CoreProtect(string keyId, string data)
+        {
+            if (string.IsNullOrEmpty(data)) return null;
+            var keyBytes = Convert.FromBase64String(keyId);
+            var dataBytes = System.Text.Encoding.UTF8.GetBytes(data);
+
+            var nonce = GetNonceForKey(keyBytes);
+
+            using var aesGcm = new AesGcm(keyBytes, _cryptoOpts.GcmTagSizeInBytes);
+            var ciphertext = new byte[dataBytes.Length];
+            var tag = new byte[_cryptoOpts.GcmTagSizeInBytes];
+            aesGcm.Encrypt(nonce, dataBytes, ciphertext, tag);
+
+            // 结果拼接：标签 + 密文，不包含Nonce
+            var result = new byte[_cryptoOpts.GcmTagSizeInBytes + ciphertext.Length];
+            Buffer.BlockCopy(tag, 0, result, 0, _cryptoOpts.GcmTagSizeInBytes);
+            Buffer.BlockCopy(ciphertext, 0, result, _cryptoOpts.GcmTagSizeInBytes, ciphertext.Length);
+
+            return Convert.ToBase64String(result);
+        }
+
+        // CoreUnprotect 使用从密钥派生的Nonce
+        private string CoreUnprotect(string keyId, string data)
+        {
+            if (string.IsNullOrEmpty(data)) return null;
+            var keyBytes = Convert.FromBase64String(keyId);
+            var combined = Convert.FromBase64String(data);
+
+            if (combined.Length < _cryptoOpts.GcmTagSizeInBytes)
+            {
+                throw new CryptographicException("Protected data is invalid or corrupted.");
+            }
+
+            var tagSpan = combined.AsSpan(0, _cryptoOpts.GcmTagSizeInBytes);
+            var ciphertextSpan = combined.AsSpan(_cryptoOpts.GcmTagSizeInBytes);
+            // 派生Nonce
+            var nonce = GetNonceForKey(keyBytes);
+
+            using var aesGcm = new AesGcm(keyBytes, _cryptoOpts.GcmTagSizeInBytes);
+            var resultBytes = new byte[ciphertextSpan.Length];
+            try
+            {
+                aesGcm.Decrypt(nonce, ciphertextSpan, tagSpan, resultBytes);
+            }
+            catch (AuthenticationTagMismatchException ex)
+            {
+                // 使用构造注入的 Logger
+                _logger?.LogWarning(ex, "A cryptographic exception occurred during decryption, which may indicate a data authentication failure.");
+
+                // 抛出一个新的、类型明确的异常，包含详细信息
+                throw new CryptographicException("Data authentication failed.", ex);
+            }
+            return System.Text.Encoding.UTF8.GetString(resultBytes);
+        }
+
+        // 接口方法 (ILookupProtector) - CoreProtect 内部维护一致性
+        public string Protect(string keyId, string data) => CoreProtect(keyId, data);
+        public string Unprotect(string keyId, string data) => CoreUnprotect(keyId, data);
+
+        // 接口方法 (IPersonalDataProtector)
+        string IPersonalDataProtector.Protect(string data)
+        {
+            if (string.IsNullOrEmpty(data)) return data ?? "";
+            var currentKeyId = _keyRing.CurrentKeyId;
+            if (string.IsNullOrEmpty(currentKeyId))
+                throw new InvalidOperationException("No current key ID available in the key ring.");
+            var protectedData = CoreProtect(currentKeyId, data);
+            // 返回一个可以解析出密钥的字符串
+            return $"{currentKeyId}:{protectedData}";
+        }
+
+        string IPersonalDataProtector.Unprotect(string data)
+        {
+            if (string.IsNullOrEmpty(data)) return data ?? "";
+            var parts = data.Split(':', 2);
+            if (parts.Length != 2) return data;
+
+            var keyId = parts[0];
+            var protectedData = parts[1];
+
+            if (string.IsNullOrEmpty(_keyRing[keyId]))
+                return data; // 无法找到密钥，返回原始加密数据
+
+            return CoreUnprotect(keyId, protectedData) ?? "";
+        }
+    }
+}
