@@ -202,10 +202,11 @@ CommandBatchPreparerDependencies commandBatchPreparerDependencies) : MigrationsM
         operation.BaseEntityType = baseEntityType;
         operation.SourceDatabaseName = sourceDatabaseName;
         operation.SourceSchema = sourceSchema;
-        // Properties of the view with no column in the base table are dropped from the list
-        // instead of causing an error.
+        // Each view property takes the column of the base property of the same name; properties of
+        // the view with no column in the base table are dropped from the list instead of causing
+        // an error.
         operation.ViewColumnNames = viewEntityType.GetProperties()
-            .Select(p => p.GetColumnName(StoreObjectIdentifier.Table(baseTableName, baseEntityMetadata.GetSchema())))
+            .Select(p => baseEntityMetadata.FindProperty(p.Name)?.GetColumnName(StoreObjectIdentifier.Table(baseTableName, baseEntityMetadata.GetSchema())))
             .Where(c => c != null)
             .ToList()!;
     }
