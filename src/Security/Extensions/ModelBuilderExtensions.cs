@@ -15,7 +15,6 @@ namespace DRALAVAN.Lib.Data.DbUtility.Security.Extensions
         /// </summary>
         public static void UseProtectedPersonalData(this ModelBuilder modelBuilder, DbContext context)
         {
-            var protector = context.GetService<IPersonalDataProtector>();
             var settings = context.GetService<IOptions<ProtectedUserDataSettings>>()?.Value;
 
             // Returns before resolving anything further, so a disabled feature needs no protector
@@ -24,6 +23,8 @@ namespace DRALAVAN.Lib.Data.DbUtility.Security.Extensions
             {
                 return;
             }
+
+            var protector = context.GetService<IPersonalDataProtector>();
 
             if (protector == null)
             {
