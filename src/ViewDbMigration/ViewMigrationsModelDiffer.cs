@@ -70,9 +70,11 @@ CommandBatchPreparerDependencies commandBatchPreparerDependencies) : MigrationsM
             Console.WriteLine($"<<<<< Found {viewOperations.Count} view operations. >>>>>");
         }
 
-        // View operations are appended after every table operation, so a view over a newly created
-        // table is only created once that table exists.
-        operations.AddRange(viewOperations);
+        // View drops go before every table operation and view creates after them, so a view is gone
+        // before its base table is dropped, and a view over a newly created table is only created
+        // once that table exists.
+        operations.InsertRange(0, viewOperations.OfType<DropViewOperation>());
+        operations.AddRange(viewOperations.OfType<CreateViewOperation>());
 
         // 后处理: 确保由于动态生成视图列而错误生成的 CreateTable/DropTable 操作
         // 不会被添加到最终的迁移指令中。

@@ -46,7 +46,8 @@ public abstract class ViewMigrationsSqlGenerator : MigrationsSqlGenerator
     {
         builder
             .Append("DROP VIEW ")
-            .Append(Dependencies.SqlGenerationHelper.DelimitIdentifier(operation.Name));
+            .Append(Dependencies.SqlGenerationHelper.DelimitIdentifier(operation.Name))
+            .AppendLine(Dependencies.SqlGenerationHelper.StatementTerminator);
 
         EndStatement(builder, suppressTransaction: false);
     }

@@ -114,6 +114,8 @@ public class ViewMigrationTests
         Assert.Contains("ExplicitQuery = \"SELECT Id, Name FROM Customers WHERE Id > 10\"", up);
         Assert.Contains("migrationBuilder.Operations.Add(new DRALAVAN.Lib.Data.DbUtility.ViewDbMigration.Operations.DropViewOperation { Name = \"v_customer\" });", down);
         Assert.Contains("DropViewOperation { Name = \"v_big\" });", down);
+        // Views go before the table they read, so engines that refuse to drop a table a view depends on accept it.
+        Assert.True(down.LastIndexOf("DropViewOperation") < down.IndexOf("migrationBuilder.DropTable("));
         Assert.DoesNotContain("name: \"v_", code);
     }
 
@@ -176,20 +178,28 @@ public class ViewMigrationTests
 
         Assert.Contains("CREATE OR REPLACE VIEW `v_customer` AS\nSELECT `Id`, `Name` FROM `crm`.`Customers`;", sql.ReplaceLineEndings("\n"));
         Assert.Contains("CREATE OR REPLACE VIEW `v_big` AS\nSELECT Id, Name FROM Customers WHERE Id > 10;", sql.ReplaceLineEndings("\n"));
-        Assert.Contains("DROP VIEW IF EXISTS `v_old`", sql);
+        Assert.Contains("DROP VIEW IF EXISTS `v_old`;", sql);
+
+        // A source schema qualifies the table; the columns still come from the base table's own mapping.
+        using var schema = new ViewContext(MySql, b =>
+        {
+            b.Entity<Customer>().ToTable("Customers");
+            b.Entity<CustomerView>().HasNoKey().ToView("v_customer").IsDatabaseView().BasedOn(typeof(Customer), null, "sales");
+        });
+        Assert.Contains("SELECT `Id`, `Name` FROM `sales`.`Customers`;", Sql(schema, Diff(null, schema).OfType<CreateViewOperation>().ToList()));
     }
 
     [Fact]
     public void SqlServer_generator_qualifies_source_database_with_default_schema()
     {
-        using var context = new ViewContext(SqlServer, Shop("Crm"));
+        using var context = new ViewContext(SqlServer, b => { Shop("Crm")(b); b.Entity<Customer>().Property(c => c.Name).HasColumnName("FullName"); });
         var operations = Diff(null, context, new Microsoft.EntityFrameworkCore.SqlServer.Design.Internal.SqlServerDesignTimeServices())
             .OfType<CreateViewOperation>().Where(o => o.Name == "v_customer").ToList<MigrationOperation>();
         operations.Add(new DropViewOperation { Name = "v_old" });
 
         var sql = Sql(context, operations).ReplaceLineEndings("\n");
 
-        Assert.Contains("CREATE OR ALTER VIEW [v_customer] AS\nSELECT [Id], [Name] FROM [Crm].[dbo].[Customers];", sql);
+        Assert.Contains("CREATE OR ALTER VIEW [v_customer] AS\nSELECT [Id], [FullName] FROM [Crm].[dbo].[Customers];", sql);
         Assert.Contains("DROP VIEW IF EXISTS [v_old]", sql);
     }
 
@@ -198,10 +208,20 @@ public class ViewMigrationTests
     {
         using var context = new ViewContext(Npgsql, Shop());
         var operations = Diff(null, context, new Npgsql.EntityFrameworkCore.PostgreSQL.Design.Internal.NpgsqlDesignTimeServices())
-            .OfType<CreateViewOperation>().Where(o => o.Name == "v_customer").ToList();
+            .OfType<CreateViewOperation>().Where(o => o.Name == "v_customer").ToList<MigrationOperation>();
+        operations.Add(new DropViewOperation { Name = "v_old" });
 
-        Assert.Equal("CREATE OR REPLACE VIEW v_customer AS\nSELECT \"Id\", \"Name\" FROM \"Customers\"",
+        Assert.Equal("CREATE OR REPLACE VIEW v_customer AS\nSELECT \"Id\", \"Name\" FROM \"Customers\"\nDROP VIEW v_old;",
             Sql(context, operations).ReplaceLineEndings("\n").Trim());
+    }
+
+    [Fact]
+    public void Design_time_services_register_the_view_generator_of_the_context_provider()
+    {
+        using var sqlServer = new ViewContext(SqlServer, Shop());
+        Assert.IsType<DbUtility.ViewDbMigration.Generators.SqlServerViewMigrationsSqlGenerator>(
+            DesignTimeServices(sqlServer, new Microsoft.EntityFrameworkCore.SqlServer.Design.Internal.SqlServerDesignTimeServices())
+                .GetRequiredService<IMigrationsSqlGenerator>());
     }
 
     [Fact]

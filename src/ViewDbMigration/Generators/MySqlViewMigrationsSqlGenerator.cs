@@ -105,7 +105,9 @@ public class MySqlViewMigrationsSqlGenerator(
                 var baseProperty = baseEntityType.FindProperty(viewProperty.Name);
                 if (baseProperty is not null)
                 {
-                    var baseColumnName = baseProperty.GetColumnName(Microsoft.EntityFrameworkCore.Metadata.StoreObjectIdentifier.Table(baseTableName!, baseSchema));
+                    // The column is looked up in the base table as the model maps it, not under the source
+                    // qualifier, which may name another database or schema.
+                    var baseColumnName = baseProperty.GetColumnName(Microsoft.EntityFrameworkCore.Metadata.StoreObjectIdentifier.Table(baseTableName!, baseEntityType.GetSchema()));
                     if (baseColumnName is not null)
                     {
                         // 将源列名转义
@@ -147,7 +149,8 @@ public class MySqlViewMigrationsSqlGenerator(
 
         builder
             .Append("DROP VIEW IF EXISTS ")
-            .Append(Dependencies.SqlGenerationHelper.DelimitIdentifier(operation.Name));
+            .Append(Dependencies.SqlGenerationHelper.DelimitIdentifier(operation.Name))
+            .AppendLine(Dependencies.SqlGenerationHelper.StatementTerminator);
 
         EndStatement(builder, false);
     }

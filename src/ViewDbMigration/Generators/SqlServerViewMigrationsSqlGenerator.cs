@@ -69,7 +69,9 @@ namespace DRALAVAN.Lib.Data.DbUtility.ViewDbMigration.Generators
                 Console.WriteLine($"Qualified Source Table: {qualifiedTableName}");
                 Console.WriteLine("--- Analyzing Property Mappings ---");
 
-                var storeIdentifier = StoreObjectIdentifier.Table(tableName, sourceSchema);
+                // Columns are read from the base table as the model maps it, so explicitly configured
+                // column names are kept.
+                var storeIdentifier = StoreObjectIdentifier.Table(tableName, baseEntityType.GetSchema());
                 var columnNames = viewType.GetProperties()
                     .Select(vp => {
                         Console.WriteLine($"  - Processing View Property: '{vp.Name}'");
@@ -86,7 +88,7 @@ namespace DRALAVAN.Lib.Data.DbUtility.ViewDbMigration.Generators
                     })
                     .Where(bp => bp != null)
                     .Select(bp => {
-                        var columnName = bp.GetDefaultColumnName(storeIdentifier);
+                        var columnName = bp.GetColumnName(storeIdentifier);
                         if (columnName == null)
                         {
                             Console.WriteLine($"    -> FAILED: Property '{bp.Name}' does not have a mapped column name for table '{tableName}'.");
