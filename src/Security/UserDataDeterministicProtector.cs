@@ -38,12 +38,13 @@ namespace DRALAVAN.Lib.Data.DbUtility.Security
             _nonceSalt = System.Text.Encoding.UTF8.GetBytes(_cryptoOpts.DeterministicNonceSalt);
         }
 
-        // 从原始密钥和预定义的盐派生出确定性Nonce。
-        private byte[] GetNonceForKey(byte[] key)
+        // 从原始密钥、预定义的盐和明文派生出确定性Nonce：相同明文得到相同Nonce（查找仍可用），不同明文的Nonce不同。
+        // 明文为空时得到旧格式数据所用的、只由密钥派生的Nonce。
+        private byte[] GetNonceForKey(byte[] key, byte[] data)
         {
             using var hkdf = new Rfc2898DeriveBytes(
                 password: key,
-                salt: _nonceSalt,
+                salt: [.. _nonceSalt, .. data],
                 iterations: 1, // 只需一次迭代，因为这不是身份验证场景
                 hashAlgorithm: HashAlgorithmName.SHA256);
 
@@ -51,44 +52,47 @@ namespace DRALAVAN.Lib.Data.DbUtility.Security
             return hkdf.GetBytes(_cryptoOpts.GcmNonceSizeInBytes);
         }
 
-        // CoreProtect 从密钥派生Nonce
+        // CoreProtect 从密钥和明文派生Nonce
         private string CoreProtect(string keyId, string data)
         {
             if (string.IsNullOrEmpty(data)) return null;
-            var keyBytes = Convert.FromBase64String(keyId);
+            var keyBytes = Convert.FromBase64String(_keyRing[keyId]);
             var dataBytes = System.Text.Encoding.UTF8.GetBytes(data);
 
-            var nonce = GetNonceForKey(keyBytes);
+            var nonce = GetNonceForKey(keyBytes, dataBytes);
 
             using var aesGcm = new AesGcm(keyBytes, _cryptoOpts.GcmTagSizeInBytes);
             var ciphertext = new byte[dataBytes.Length];
             var tag = new byte[_cryptoOpts.GcmTagSizeInBytes];
             aesGcm.Encrypt(nonce, dataBytes, ciphertext, tag);
 
-            // 结果拼接：标签 + 密文，不包含Nonce
-            var result = new byte[_cryptoOpts.GcmTagSizeInBytes + ciphertext.Length];
-            Buffer.BlockCopy(tag, 0, result, 0, _cryptoOpts.GcmTagSizeInBytes);
-            Buffer.BlockCopy(ciphertext, 0, result, _cryptoOpts.GcmTagSizeInBytes, ciphertext.Length);
+            // 结果拼接：Nonce + 标签 + 密文（Nonce 由明文派生，解密时无法重新得到）
+            var result = new byte[nonce.Length + _cryptoOpts.GcmTagSizeInBytes + ciphertext.Length];
+            Buffer.BlockCopy(nonce, 0, result, 0, nonce.Length);
+            Buffer.BlockCopy(tag, 0, result, nonce.Length, _cryptoOpts.GcmTagSizeInBytes);
+            Buffer.BlockCopy(ciphertext, 0, result, nonce.Length + _cryptoOpts.GcmTagSizeInBytes, ciphertext.Length);
 
             return Convert.ToBase64String(result);
         }
 
-        // CoreUnprotect 使用从密钥派生的Nonce
+        // CoreUnprotect 使用数据前部存放的Nonce；旧格式数据以密钥本身为 keyId，不含Nonce，其Nonce只由密钥派生
         private string CoreUnprotect(string keyId, string data)
         {
             if (string.IsNullOrEmpty(data)) return null;
-            var keyBytes = Convert.FromBase64String(keyId);
+            var key = _keyRing[keyId];
+            var keyBytes = Convert.FromBase64String(key);
             var combined = Convert.FromBase64String(data);
+            var nonceSize = key == keyId ? 0 : _cryptoOpts.GcmNonceSizeInBytes;
 
-            if (combined.Length < _cryptoOpts.GcmTagSizeInBytes)
+            if (combined.Length < nonceSize + _cryptoOpts.GcmTagSizeInBytes)
             {
                 throw new CryptographicException("Protected data is invalid or corrupted.");
             }
 
-            var tagSpan = combined.AsSpan(0, _cryptoOpts.GcmTagSizeInBytes);
-            var ciphertextSpan = combined.AsSpan(_cryptoOpts.GcmTagSizeInBytes);
-            // 派生Nonce
-            var nonce = GetNonceForKey(keyBytes);
+            var tagSpan = combined.AsSpan(nonceSize, _cryptoOpts.GcmTagSizeInBytes);
+            var ciphertextSpan = combined.AsSpan(nonceSize + _cryptoOpts.GcmTagSizeInBytes);
+            // 读取或派生Nonce
+            var nonce = nonceSize == 0 ? GetNonceForKey(keyBytes, []) : combined[..nonceSize];
 
             using var aesGcm = new AesGcm(keyBytes, _cryptoOpts.GcmTagSizeInBytes);
             var resultBytes = new byte[ciphertextSpan.Length];
@@ -119,7 +123,7 @@ namespace DRALAVAN.Lib.Data.DbUtility.Security
             if (string.IsNullOrEmpty(currentKeyId))
                 throw new InvalidOperationException("No current key ID available in the key ring.");
             var protectedData = CoreProtect(currentKeyId, data);
-            // 返回一个可以解析出密钥的字符串
+            // 返回带密钥标识的字符串，解密时据此在密钥环中找到密钥
             return $"{currentKeyId}:{protectedData}";
         }
 

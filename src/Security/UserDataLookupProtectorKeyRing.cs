@@ -1,5 +1,6 @@
 using Microsoft.AspNetCore.Identity;
 using Microsoft.Extensions.Options;
+using System.Security.Cryptography;
 
 namespace DRALAVAN.Lib.Data.DbUtility.Security
 {
@@ -22,13 +23,18 @@ namespace DRALAVAN.Lib.Data.DbUtility.Security
         /// The first configured key is the one used for new data; reordering the list changes which
         /// key encrypts.
         /// </summary>
-        public string CurrentKeyId => _settings.Keys.First();
+        public string CurrentKeyId => KeyIdOf(_settings.Keys.First());
 
-        public IEnumerable<string> GetAllKeyIds() => _settings.Keys;
+        public IEnumerable<string> GetAllKeyIds() => _settings.Keys.Select(KeyIdOf);
 
         /// <summary>
-        /// Returns the id itself when it is configured, and null for an unknown id.
+        /// Returns the configured key for its id, or for the key itself, which older data carries as
+        /// its id; null for an unknown id.
         /// </summary>
-        public string? this[string keyId] => _settings.Keys.FirstOrDefault(k => k == keyId);
+        public string? this[string keyId] => _settings.Keys.FirstOrDefault(k => k == keyId || KeyIdOf(k) == keyId);
+
+        // The id stored beside the data: the first 8 bytes of the key's SHA-256 digest, in hex, so
+        // the key itself is never stored.
+        private static string KeyIdOf(string key) => Convert.ToHexString(SHA256.HashData(Convert.FromBase64String(key)), 0, 8);
     }
 }

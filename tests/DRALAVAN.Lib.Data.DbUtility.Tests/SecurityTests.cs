@@ -83,7 +83,7 @@ public sealed class SecurityTests : IDisposable
         await SavePeople(provider);
 
         var stored = Raw("SELECT Email FROM People ORDER BY Id");
-        Assert.StartsWith(Key + ":", stored[0]);
+        Assert.DoesNotContain(Key, stored[0]);
         Assert.DoesNotContain("li@example.com", stored[0]);
         Assert.Equal(stored[0], stored[1]);
         Assert.Equal("备注", Raw("SELECT Note FROM People ORDER BY Id")[0]);
@@ -140,11 +140,17 @@ public sealed class SecurityTests : IDisposable
         var tampered = stored[..cut] + (stored[cut] == 'A' ? 'B' : 'A') + stored[(cut + 1)..];
         Assert.ThrowsAny<CryptographicException>(() => protector.Unprotect(tampered));
 
-        var otherKey = Convert.ToBase64String(new byte[32]) + stored[cut..];
+        var otherKey = Convert.ToBase64String(new byte[32]) + stored[(cut - 1)..];
         Assert.Equal(otherKey, protector.Unprotect(otherKey));
         Assert.Equal("no-colon", protector.Unprotect("no-colon"));
         Assert.Equal("", protector.Protect(null));
         Assert.Equal("", protector.Unprotect(""));
+
+        // Values that differ only in their last character share no keystream, so their ciphertexts differ from the start.
+        byte[] Cipher(string value) => Convert.FromBase64String(protector.Protect(value).Split(':')[1])[^value.Length..];
+        Assert.NotEqual(Cipher("13800000001")[..10], Cipher("13800000002")[..10]);
+        // Text stored before, under the key itself and with a nonce derived from the key alone, is still read.
+        Assert.Equal("王小明", protector.Unprotect(Key + ":o28CTai898tQYxo+ViEN2qJBhnpn+Sn0Rg=="));
     }
 
     [Fact]
