@@ -42,10 +42,10 @@ namespace DRALAVAN.Lib.Data.DbUtility.Example.Migrations
         /// <inheritdoc />
         protected override void Down(MigrationBuilder migrationBuilder)
         {
+            migrationBuilder.Operations.Add(new DRALAVAN.Lib.Data.DbUtility.ViewDbMigration.Operations.DropViewOperation { Name = "v_customer_names" });
+
             migrationBuilder.DropTable(
                 name: "Customers");
-
-            migrationBuilder.Operations.Add(new DRALAVAN.Lib.Data.DbUtility.ViewDbMigration.Operations.DropViewOperation { Name = "v_customer_names" });
         }
     }
 }
