@@ -42,14 +42,14 @@ namespace DRALAVAN.Lib.Data.DbUtility.Security
         // 明文为空时得到旧格式数据所用的、只由密钥派生的Nonce。
         private byte[] GetNonceForKey(byte[] key, byte[] data)
         {
-            using var hkdf = new Rfc2898DeriveBytes(
+            using var pbkdf2 = new Rfc2898DeriveBytes(
                 password: key,
                 salt: [.. _nonceSalt, .. data],
                 iterations: 1, // 只需一次迭代，因为这不是身份验证场景
                 hashAlgorithm: HashAlgorithmName.SHA256);
 
             // 派生Nonce字节，长度由配置决定
-            return hkdf.GetBytes(_cryptoOpts.GcmNonceSizeInBytes);
+            return pbkdf2.GetBytes(_cryptoOpts.GcmNonceSizeInBytes);
         }
 
         // CoreProtect 从密钥和明文派生Nonce

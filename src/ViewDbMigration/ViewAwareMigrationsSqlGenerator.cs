@@ -45,11 +45,11 @@ public sealed class ViewAwareMigrationsSqlGenerator : MigrationsSqlGenerator
         var viewCreateOperations = operations.OfType<CreateViewOperation>().ToList();
         // View operations are pulled out so the standard generator never sees them. Except works
         // as a set operation, so duplicate non-view operations collapse into one.
-        var migrationCommands = operations.Except(viewCreateOperations).ToList();
+        var standardOperations = operations.Except(viewCreateOperations).ToList();
 
         // 生成常规数据库命令
         var commands = _originalGenerator
-            .Generate(migrationCommands, model, options)
+            .Generate(standardOperations, model, options)
             .ToList();
 
         // 生成视图创建命令
