@@ -93,8 +93,7 @@ namespace DRALAVAN.Lib.Data.DbUtility.DataSeed
         {
             // Default file name is the lowercased entity type name, e.g. Customer gives
             // customer.json.
-            var sdfn = $"{typeof(TEntity).Name.ToLower()}.json";
-            string file = seedDataFileName ?? sdfn;
+            string file = seedDataFileName ?? $"{typeof(TEntity).Name.ToLower()}.json";
             string seedFilePath = Path.Combine(_seedDataPath, file);
 
             // A missing file is only a warning, so tables without seed files are skipped quietly.

@@ -35,7 +35,7 @@ namespace DRALAVAN.Lib.Data.DbUtility.Security
                 throw new InvalidOperationException("安全错误：确定性Nonce的盐 (DeterministicNonceSalt) 未在配置中设置。这是一个关键的安全参数，必须被设置为一个唯一的、保密的字符串。");
             }
             _logger = logger;
-            _nonceSalt = System.Text.Encoding.UTF8.GetBytes(_cryptoOpts.DeterministicNonceSalt);
+            _nonceSalt = Encoding.UTF8.GetBytes(_cryptoOpts.DeterministicNonceSalt);
         }
 
         // 从原始密钥、预定义的盐和明文派生出确定性Nonce：相同明文得到相同Nonce（查找仍可用），不同明文的Nonce不同。
@@ -57,7 +57,7 @@ namespace DRALAVAN.Lib.Data.DbUtility.Security
         {
             if (string.IsNullOrEmpty(data)) return null;
             var keyBytes = Convert.FromBase64String(_keyRing[keyId]);
-            var dataBytes = System.Text.Encoding.UTF8.GetBytes(data);
+            var dataBytes = Encoding.UTF8.GetBytes(data);
 
             var nonce = GetNonceForKey(keyBytes, dataBytes);
 
@@ -108,7 +108,7 @@ namespace DRALAVAN.Lib.Data.DbUtility.Security
                 // 抛出一个新的、类型明确的异常，包含详细信息
                 throw new CryptographicException("Data authentication failed.", ex);
             }
-            return System.Text.Encoding.UTF8.GetString(resultBytes);
+            return Encoding.UTF8.GetString(resultBytes);
         }
 
         // 接口方法 (ILookupProtector) - CoreProtect 内部维护一致性

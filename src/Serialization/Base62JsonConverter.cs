@@ -24,8 +24,7 @@ namespace DRALAVAN.Lib.Data.DbUtility.Serialization
             JsonSerializerOptions options)
         {
             // 编码并以字符串写入
-            ReadOnlySpan<char> encoded = Base62Helper.Encode(value);
-            writer.WriteStringValue(encoded);
+            writer.WriteStringValue(Base62Helper.Encode(value));
         }
     }
 }

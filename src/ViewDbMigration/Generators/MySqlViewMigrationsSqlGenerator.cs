@@ -107,7 +107,7 @@ public class MySqlViewMigrationsSqlGenerator(
                 {
                     // The column is looked up in the base table as the model maps it, not under the source
                     // qualifier, which may name another database or schema.
-                    var baseColumnName = baseProperty.GetColumnName(Microsoft.EntityFrameworkCore.Metadata.StoreObjectIdentifier.Table(baseTableName!, baseEntityType.GetSchema()));
+                    var baseColumnName = baseProperty.GetColumnName(StoreObjectIdentifier.Table(baseTableName!, baseEntityType.GetSchema()));
                     if (baseColumnName is not null)
                     {
                         // 将源列名转义

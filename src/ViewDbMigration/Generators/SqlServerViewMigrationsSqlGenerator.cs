@@ -111,7 +111,7 @@ namespace DRALAVAN.Lib.Data.DbUtility.ViewDbMigration.Generators
             }
 
             builder
-                .Append($"CREATE OR ALTER VIEW ")
+                .Append("CREATE OR ALTER VIEW ")
                 .Append(this.Dependencies.SqlGenerationHelper.DelimitIdentifier(operation.Name))
                 .Append(" AS")
                 .AppendLine()
