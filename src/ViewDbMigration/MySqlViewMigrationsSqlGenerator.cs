@@ -49,7 +49,8 @@ public class MySqlViewMigrationsSqlGenerator : ViewMigrationsSqlGenerator
             .Append(Dependencies.SqlGenerationHelper.DelimitIdentifier(operation.Name))
             .Append(" AS")
             .AppendLine()
-            .Append(asSql);
+            .Append(asSql)
+            .AppendLine(Dependencies.SqlGenerationHelper.StatementTerminator);
 
         EndStatement(builder, suppressTransaction: false);
     }

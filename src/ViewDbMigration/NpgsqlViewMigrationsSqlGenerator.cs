@@ -45,7 +45,8 @@ public class NpgsqlViewMigrationsSqlGenerator : ViewMigrationsSqlGenerator
             .Append(Dependencies.SqlGenerationHelper.DelimitIdentifier(operation.Name))
             .Append(" AS")
             .AppendLine()
-            .Append(asSql);
+            .Append(asSql)
+            .AppendLine(Dependencies.SqlGenerationHelper.StatementTerminator);
 
         EndStatement(builder, suppressTransaction: false);
     }

@@ -144,7 +144,8 @@ public sealed class ViewAwareMigrationsSqlGenerator : MigrationsSqlGenerator
             .Append(Dependencies.SqlGenerationHelper.DelimitIdentifier(operation.Name))
             .Append(" AS")
             .AppendLine()
-            .Append(selectQuery);
+            .Append(selectQuery)
+            .AppendLine(Dependencies.SqlGenerationHelper.StatementTerminator);
 
         // Ends the statement so the builder emits it as its own command.
         EndStatement(builder);

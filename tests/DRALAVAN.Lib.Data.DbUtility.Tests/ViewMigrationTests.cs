@@ -211,7 +211,7 @@ public class ViewMigrationTests
             .OfType<CreateViewOperation>().Where(o => o.Name == "v_customer").ToList<MigrationOperation>();
         operations.Add(new DropViewOperation { Name = "v_old" });
 
-        Assert.Equal("CREATE OR REPLACE VIEW v_customer AS\nSELECT \"Id\", \"Name\" FROM \"Customers\"\nDROP VIEW v_old;",
+        Assert.Equal("CREATE OR REPLACE VIEW v_customer AS\nSELECT \"Id\", \"Name\" FROM \"Customers\";\n\nDROP VIEW v_old;",
             Sql(context, operations).ReplaceLineEndings("\n").Trim());
     }
 
